@@ -209,7 +209,7 @@ namespace BibleSources
         {
             try
             {
-                string url = "https://verse-archive.example/core.php";
+                string url = Properties.Settings.Default.ServerUrl;
                 string content = "download=1&language="+languageID.ToString();
 
                 var request = (HttpWebRequest)WebRequest.Create(url);
