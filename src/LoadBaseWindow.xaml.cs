@@ -222,9 +222,12 @@ namespace BibleSources
                 requestStream.Write(bytes, 0, bytes.Length);
                 requestStream.Close();
 
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-
-                var xx = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                string xx;
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                using (var reader = new StreamReader(response.GetResponseStream()))
+                {
+                    xx = reader.ReadToEnd();
+                }
                 var xs = new StringReader(xx);
                 var ds = new DataSet();
                 ds.ReadXml(xs);
@@ -283,14 +286,14 @@ namespace BibleSources
         private bool AbortTasks()
         {
             bool result = false;
-            // Only a thread whose state is exactly Running is aborted. A thread blocked in Join or
-            // I/O reports WaitSleepJoin and is left alone.
-            if (trd2.ThreadState == System.Threading.ThreadState.Running)
+            // Every live thread is aborted, also one blocked in Join, I/O or a message box; there
+            // the abort takes effect once the call returns.
+            if (trd2.IsAlive)
             {
                 trd2.Abort();
                 result = true;
             }
-            if (trd.ThreadState == System.Threading.ThreadState.Running)
+            if (trd.IsAlive)
             {
                 trd.Abort();
                 result = true;
@@ -330,8 +333,11 @@ namespace BibleSources
             {
                 if (MessageBox.Show("Действительно закрыть", "База отсутствует", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                 {
-                    AbortTasks();
-                    CloseConnection();
+                    // An aborted load closes its own connection in its catch block.
+                    if (!AbortTasks())
+                    {
+                        CloseConnection();
+                    }
                     DialogResult = false;
                 }
                 else
