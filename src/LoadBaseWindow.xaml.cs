@@ -15,7 +15,7 @@ namespace BibleSources
     /// </summary>
     public partial class LoadBaseWindow: Window
     {
-        public Thread trd, trd2;
+        public Thread loadThread, finalLoadThread;
         public bool IsLoadComplete;
         public static SQLiteConnection connection;
 
@@ -23,15 +23,15 @@ namespace BibleSources
         {
             InitializeComponent();
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-            // trd does the load and trd2 waits for it. A Thread can be started only once, which is
-            // why Start hides its button before starting trd2.
-            trd = new Thread(LoadDataAsync);
-            trd2 = new Thread(FinalLoadData);
+            // loadThread does the load and finalLoadThread waits for it. A Thread can be started
+            // only once, which is why Start hides its button before starting finalLoadThread.
+            loadThread = new Thread(LoadData);
+            finalLoadThread = new Thread(FinalLoadData);
             Title = "Загрузка базы";
             connection = new SQLiteConnection("Data Source=" + MainWindow.DatabaseFullPath + ";");
         }
 
-        private void LoadDataAsync()
+        private void LoadData()
         {
             // ServicePointManager.SecurityProtocol is process-wide, so this replaces the Tls11 |
             // Tls12 value set in the constructor with TLS 1.2 only, for every request made from
@@ -288,14 +288,14 @@ namespace BibleSources
             bool result = false;
             // Every live thread is aborted, also one blocked in Join, I/O or a message box; there
             // the abort takes effect once the call returns.
-            if (trd2.IsAlive)
+            if (finalLoadThread.IsAlive)
             {
-                trd2.Abort();
+                finalLoadThread.Abort();
                 result = true;
             }
-            if (trd.IsAlive)
+            if (loadThread.IsAlive)
             {
-                trd.Abort();
+                loadThread.Abort();
                 result = true;
             }
             return result;
@@ -351,8 +351,8 @@ namespace BibleSources
         {
             // Joining here keeps the wait off the UI thread. The UI is switched to its finished
             // state whether the load succeeded or failed.
-            trd.Start();
-            trd.Join();
+            loadThread.Start();
+            loadThread.Join();
             Progress.Dispatcher.BeginInvoke
             (
                 new Action
@@ -381,7 +381,7 @@ namespace BibleSources
         private void Start_Click(object sender, RoutedEventArgs e)
         {
             Start.Visibility = Visibility.Collapsed;
-            trd2.Start();
+            finalLoadThread.Start();
         }
     }
 }
