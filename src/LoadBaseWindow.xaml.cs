@@ -55,7 +55,7 @@ namespace BibleSources
                 SetIndicator("Создаём таблицы...");
                 // Plain CREATE TABLE fails if the file already holds these tables. That sends the
                 // load to the catch block, which deletes the file.
-                string[] creatomgdbs = new string[]
+                string[] createtables = new string[]
                 {
                     "CREATE TABLE [languagetitles] (source INTEGER (2), language NTEXT, languagetitle NTEXT, sort INTEGER (2), description TEXT);",
                     "CREATE TABLE [verses] (language INTEGER, book INTEGER, chapter INTEGER, verse INTEGER, text NTEXT);",
@@ -63,7 +63,7 @@ namespace BibleSources
                     "CREATE TABLE [strong_greek] (id INT PRIMARY KEY, word VARCHAR, description TEXT);",
                     "CREATE TABLE [strong_hebrew] (id INT PRIMARY KEY, word VARCHAR, description TEXT);"
                 };
-                foreach (string s in creatomgdbs)
+                foreach (string s in createtables)
                 {
                     using (SQLiteCommand cmd = connection.CreateCommand())
                     {
@@ -141,8 +141,8 @@ namespace BibleSources
                                     // to 0–100. For example, translation 2, book 10 with 3
                                     // translations gives (66 + 10) * 100 / 198 ≈ 38.4%.
                                     calcvalue = ((Convert.ToDouble(languageindex) - 1) * 66 + Convert.ToDouble(booknumber)) * onevalue;
-                                    string sss = "Пишем: Текст "+languageindex.ToString() + "; Книга " + booknumber.ToString() + "; Глава " + chapternumber.ToString() + "; Стих " + versenumber.ToString()+"; ";
-                                    SetIndicator(sss + " " + Math.Round(calcvalue, 0) + "%");
+                                    string position = "Пишем: Текст "+languageindex.ToString() + "; Книга " + booknumber.ToString() + "; Глава " + chapternumber.ToString() + "; Стих " + versenumber.ToString()+"; ";
+                                    SetIndicator(position + " " + Math.Round(calcvalue, 0) + "%");
                                     SetProgressValue(calcvalue);
                                 }
                             }
