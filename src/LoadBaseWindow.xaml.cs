@@ -140,7 +140,7 @@ namespace BibleSources
                                     // This is the book's position across all translations, scaled
                                     // to 0–100. For example, translation 2, book 10 with 3
                                     // translations gives (66 + 10) * 100 / 198 ≈ 38.4%.
-                                    calcvalue = ((Convert.ToDouble(languageindex) - 1) * 66 + Convert.ToDouble(booknumber)) * onevalue;
+                                    calcvalue = ((languageindex - 1) * 66 + booknumber) * onevalue;
                                     string position = "Пишем: Текст "+languageindex.ToString() + "; Книга " + booknumber.ToString() + "; Глава " + chapternumber.ToString() + "; Стих " + versenumber.ToString()+"; ";
                                     SetIndicator(position + " " + Math.Round(calcvalue, 0) + "%");
                                     SetProgressValue(calcvalue);
@@ -193,7 +193,7 @@ namespace BibleSources
                 // A ThreadAbortException raised by AbortTasks also lands here, so closing mid-load
                 // still deletes the partial file. The runtime rethrows that exception after this
                 // block.
-                SetIndicator("Ошибка. "+xErr.Message.ToString());
+                SetIndicator("Ошибка. "+xErr.Message);
                 // The connection must be closed first. Otherwise the open file handle would make
                 // the delete fail on Windows.
                 CloseConnection();
@@ -222,15 +222,12 @@ namespace BibleSources
                 requestStream.Write(bytes, 0, bytes.Length);
                 requestStream.Close();
 
-                string xx;
+                var ds = new DataSet();
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 using (var reader = new StreamReader(response.GetResponseStream()))
                 {
-                    xx = reader.ReadToEnd();
+                    ds.ReadXml(reader);
                 }
-                var xs = new StringReader(xx);
-                var ds = new DataSet();
-                ds.ReadXml(xs);
                 return ds;
             }
             catch (Exception err)
